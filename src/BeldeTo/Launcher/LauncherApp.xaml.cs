@@ -1,0 +1,25 @@
+using Microsoft.UI;
+using Microsoft.UI.Windowing;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
+using BeldeTo.Launcher;
+
+namespace BeldeTo.Launcher
+{
+    /// <summary>
+    /// Numeric values follow declaration order, so inserting members shifts every later value.
+    /// </summary>
+    public enum LauncherState
+    {
+        Starting,
+        Checking,
+        Downloading,
+        WaitingForGame,
+        Applying,
+        Ready,
+        Repairing,
+        Failed,
+        ServiceUnavailable
+    }
+}
