@@ -271,11 +271,11 @@ public sealed class UpdateEngine
         catch (Exception ex)
         {
             AppLog.Error("Update failed", ex);
-            // Network-type failures are reported as Offline rather than Failed.
+            // Network-type failures are reported as ServiceUnavailable rather than Failed.
             // TaskCanceledException without the caller's token being cancelled usually means an
             // HTTP timeout.
             var network = ex is HttpRequestException or TaskCanceledException;
-            Progress(network ? LauncherState.Offline : LauncherState.Failed, network ? "Update server unavailable." : "Update failed. Please try again.", 0);
+            Progress(network ? LauncherState.ServiceUnavailable : LauncherState.Failed, network ? "Update server unavailable." : "Update failed. Please try again.", 0);
             return new UpdateResult(false, false, 0, ex.Message);
         }
         finally
@@ -313,7 +313,7 @@ public sealed class UpdateEngine
             }
             if (outdated) changed.Add(file);
             // Example: with 250 files, checking the 50th reports 50 * 100 / 250 = 20 percent.
-            Progress(fullVerification ? LauncherState.Verifying : LauncherState.Checking, $"Checking files {(i + 1).ToString(StringTable.GetText151())} of {files.Count.ToString(StringTable.GetText151())}...", files.Count == 0 ? 0 : (i + 1) * 100.0 / files.Count);
+            Progress(fullVerification ? LauncherState.Repairing : LauncherState.Checking, $"Checking files {(i + 1).ToString(StringTable.GetText151())} of {files.Count.ToString(StringTable.GetText151())}...", files.Count == 0 ? 0 : (i + 1) * 100.0 / files.Count);
         }
         return changed;
     }
@@ -484,7 +484,7 @@ public sealed class UpdateEngine
                     throw new InvalidDataException("Archive contents did not match the manifest: " + file.Path);
                 if (!string.IsNullOrWhiteSpace(file.Sha256) && !string.Equals(await FileSecurity.Sha256Async(path, cancellationToken), file.Sha256, StringComparison.OrdinalIgnoreCase))
                     throw new InvalidDataException("Archive checksum mismatch: " + file.Path);
-                Progress(LauncherState.Verifying, $"{StringTable.GetText155()}{(index + 1).ToString(StringTable.GetText151())}{StringTable.GetText152()}{files.Count.ToString(StringTable.GetText151())}", files.Count == 0 ? 0 : (index+1)*100.0/files.Count, 0,0);
+                Progress(LauncherState.Repairing, $"{StringTable.GetText155()}{(index + 1).ToString(StringTable.GetText151())}{StringTable.GetText152()}{files.Count.ToString(StringTable.GetText151())}", files.Count == 0 ? 0 : (index+1)*100.0/files.Count, 0,0);
             }
 
             // Every manifest file has been checked inside cleanRoot by this point. The game root
