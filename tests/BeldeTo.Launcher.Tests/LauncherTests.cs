@@ -53,9 +53,11 @@ public sealed class LauncherTests : IDisposable
         var entries = new JsonArray();
         foreach (var (path, content) in files)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(host, path))!);
-            File.WriteAllText(Path.Combine(host, path), content);
-            entries.Add(new JsonObject { ["path"] = path, ["size"] = content.Length, ["sha256"] = Sha256(Encoding.UTF8.GetBytes(content)) });
+            var bytes = Encoding.UTF8.GetBytes(content);
+            var file = Path.Combine(host, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            File.WriteAllBytes(file, bytes);
+            entries.Add(new JsonObject { ["path"] = path, ["size"] = bytes.Length, ["sha256"] = Sha256(bytes) });
         }
         var manifest = new JsonObject { ["releaseId"] = releaseId, ["files"] = entries };
         if (archive is not null)
