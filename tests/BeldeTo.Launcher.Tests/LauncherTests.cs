@@ -253,6 +253,15 @@ public sealed class LauncherTests : IDisposable
         Assert.Equal("map v1", File.ReadAllText(map));
         Assert.False(File.Exists(Path.Combine(game, "partial.txt")));
         Assert.False(Directory.Exists(backup));
+
+        // A reinstall that died while deleting its backup after commit keeps the published folder.
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(backup).FullName, "old.txt"), "old");
+        File.WriteAllText(Path.Combine(game, "played.txt"), "played");
+        File.WriteAllText(Path.Combine(AppPaths.DataDirectory, "bootstrap.transaction.json"), new JsonObject { ["GameRoot"] = game, ["CleanRoot"] = Path.Combine(Root, "BeldeTo.clean-1"), ["BackupRoot"] = backup, ["State"] = "committed" }.ToJsonString());
+
+        Assert.True((await engine.CheckAndUpdateAsync(false, default)).Success);
+        Assert.True(File.Exists(Path.Combine(game, "played.txt")));
+        Assert.False(Directory.Exists(backup));
     }
 
     [Fact]

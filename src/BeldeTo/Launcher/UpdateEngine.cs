@@ -78,8 +78,10 @@ public sealed class UpdateEngine
         }
 
         // If the backup still exists, the swap had started, so any partial game root is replaced
-        // by it. If there is no backup, the old root was never moved and is left alone.
-        if (Directory.Exists(journal.BackupRoot))
+        // by it. If there is no backup, the old root was never moved and is left alone. Once the
+        // journal says committed, the clean root is published and only its leftover backup goes.
+        if (journal.State == "committed" && Directory.Exists(journal.BackupRoot)) Directory.Delete(journal.BackupRoot, true);
+        else if (Directory.Exists(journal.BackupRoot))
         {
             if (Directory.Exists(gameRoot)) Directory.Delete(gameRoot, true);
             Directory.Move(journal.BackupRoot, gameRoot);
@@ -416,7 +418,8 @@ public sealed class UpdateEngine
         }
         catch
         {
-            Rollback(journal);
+            // A committed journal keeps the new files; the next run's recovery removes the leftovers.
+            if (journal.State != "committed") Rollback(journal);
             throw;
         }
         await Task.CompletedTask;
@@ -521,9 +524,9 @@ public sealed class UpdateEngine
         }
         catch
         {
-            // Any failure from the first journal write onward undoes the swap: the backup folder
-            // is moved back over the game root, and the clean folder is removed before the
-            // exception is passed on.
+            // Any failure from the first journal write until the committed state undoes the swap:
+            // the backup folder is moved back over the game root, and the clean folder is removed
+            // before the exception is passed on. After commit, only the leftover backup is removed.
             RollbackClean(journal);
             throw;
         }
