@@ -102,8 +102,8 @@ public sealed class UpdateEngine
     public event EventHandler<UpdateProgress>? ProgressChanged;
 
     public bool IsInstalled => File.Exists(Path.Combine(launcherSettings.GamePath, "BeldeTo", "BeldeTo.exe"));
-    public bool IsGameRunning => Process.GetProcessesByName("BeldeTo").Any(IsInstalledGameProcess);
-    private static readonly string[] PreservedPrefixes = ["saves","data/saves","config","data/config","logs","data/logs","cache","data/cache","crash","data/crash","recovery","data/recovery",StringTable.GetText100(),StringTable.GetText101(),StringTable.GetText102()];
+    public bool IsGameRunning => Process.GetProcessesByName("BeldeTo").Count(IsInstalledGameProcess) > 0;
+    private static readonly string[] PreservedPrefixes = ["saves/","data/saves/","config/","data/config/","logs/","data/logs/","cache/","data/cache/","crash/","data/crash/","recovery/","data/recovery/",StringTable.GetText100(),StringTable.GetText101(),StringTable.GetText102()];
     /// <summary>
     /// A path matches if it equals a prefix without its trailing slash, or starts with the prefix.
     /// Backslashes are normalised to '/' first, and case is ignored.
@@ -347,12 +347,12 @@ public sealed class UpdateEngine
         // earlier partial download.
         long offset = File.Exists(destination) ? new FileInfo(destination).Length : 0;
         if (offset > expectedSize) File.Delete(destination);
-        var request = new HttpRequestMessage(HttpMethod.Get, uri);
+        using var request = new HttpRequestMessage(HttpMethod.Get, uri);
         // The .download file is deliberately throwaway. Never convert it to a
         // range request; a previously failed or attacker-chosen byte run could
         // otherwise establish the final installed content through the skipped
         // prefix.
-        var response = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        using var response = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
         response.EnsureSuccessStatusCode();
         await using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
         await using var target = new FileStream(destination, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, FileOptions.Asynchronous);
@@ -364,9 +364,9 @@ public sealed class UpdateEngine
         {
             await target.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
             written += read;
-            // The rate is bytes written minus offset, divided by elapsed seconds. It reports 0
-            // while that difference or the elapsed time is not positive.
-            report(written, written - offset > 0 && watch.Elapsed.TotalSeconds > 0 ? (written - offset) / watch.Elapsed.TotalSeconds : 0);
+            // The rate is bytes written divided by elapsed seconds. It reports 0 while the elapsed
+            // time is not positive.
+            report(written, watch.Elapsed.TotalSeconds > 0 ? written / watch.Elapsed.TotalSeconds : 0);
         }
         // A replacement is only trustworthy once the filesystem has accepted
         // every prior content write. This prevents the rename from racing
