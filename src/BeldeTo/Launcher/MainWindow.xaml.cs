@@ -91,6 +91,8 @@ public sealed partial class MainWindow : Window
 			VerifyButton.IsEnabled = false;
 			if (!await PickInstallFolderAsync())
 			{
+				// The monitor still starts, so a folder chosen later from Settings is checked too.
+				_ = MonitorForUpdatesAsync(_lifetime.Token);
 				return;
 			}
 		}
@@ -127,7 +129,8 @@ public sealed partial class MainWindow : Window
 
 	private async Task RunUpdateAsync(bool verify)
 	{
-		if (_closing)
+		// A run already in flight (check, verify or reinstall) is not joined by a second one.
+		if (_closing || _activeUpdates.Count > 0)
 		{
 			return;
 		}
@@ -180,8 +183,11 @@ public sealed partial class MainWindow : Window
 				var jitterSeconds = Random.Shared.Next(0, 90);
 				await Task.Delay(TimeSpan.FromMinutes(Math.Max(2, _settings.CheckIntervalMinutes)) + TimeSpan.FromSeconds(jitterSeconds), cancellationToken);
 				// Runs on the UI thread because RunUpdateAsync updates controls and the
-				// non-thread-safe _activeUpdates set.
-				await DispatcherQueue.EnqueueAsync(async () => await RunUpdateAsync(false));
+				// non-thread-safe _activeUpdates set. Nothing is checked until a folder is chosen.
+				if (_hasChosenInstallFolder)
+				{
+					await DispatcherQueue.EnqueueAsync(async () => await RunUpdateAsync(false));
+				}
 			}
 		}
 		catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
@@ -269,7 +275,7 @@ public sealed partial class MainWindow : Window
 
 	private async Task RunReinstallAsync()
 	{
-		if (_closing)
+		if (_closing || _activeUpdates.Count > 0)
 		{
 			return;
 		}
