@@ -1,10 +1,3 @@
-using Microsoft.UI;
-using Microsoft.UI.Windowing;
-using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Media;
-using BeldeTo.Launcher;
-
 namespace BeldeTo.Launcher
 {
     /// <summary>
