@@ -1,5 +1,4 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.UI.Xaml;

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Buffers;
 using System.IO.Compression;
 using System.Text.Json;
 using TextResources;
