@@ -27,8 +27,8 @@ public sealed class ManifestClient
     public async Task<ReleaseManifest> GetAsync(ReleaseChannel channel, CancellationToken cancellationToken)
     {
         // An empty or whitespace manifest URL in the channel record falls back to the fixed
-        // manifest location, the same value as ManifestUrl.
-        var url = string.IsNullOrWhiteSpace(channel.ManifestUrl) ? "https://downloads.game.example/UO/launcher-v2.json" : channel.ManifestUrl;
+        // manifest location, ManifestUrl.
+        var url = string.IsNullOrWhiteSpace(channel.ManifestUrl) ? ManifestUrl : channel.ManifestUrl;
         using var request = CreateRequest(url);
         using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
         response.EnsureSuccessStatusCode();
