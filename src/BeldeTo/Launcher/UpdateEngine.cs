@@ -123,7 +123,7 @@ public sealed class UpdateEngine
         {
             // Fails closed: a process whose module path cannot be read counts as the installed
             // game, so files are never swapped under it.
-            return true; // Fail closed if another session has hidden module metadata.
+            return true;
         }
         finally
         {
@@ -578,7 +578,7 @@ public sealed class UpdateEngine
     /// <summary>
     /// Percentages are clamped to 0–100 before listeners see them.
     /// </summary>
-    private void Progress(LauncherState state, string message, double p = 0, long done = 0, long total = 0, double rate = 0) => ProgressChanged?.Invoke(this, new UpdateProgress(state, message, Math.Clamp(p, 0, 100), done, total, rate));
+    private void Progress(LauncherState state, string message, double percent = 0, long done = 0, long total = 0, double rate = 0) => ProgressChanged?.Invoke(this, new UpdateProgress(state, message, Math.Clamp(percent, 0, 100), done, total, rate));
 
     private sealed class UpdateJournal
     {
